@@ -73,7 +73,8 @@ static readonly Color[] accents={Color.FromArgb(72,73,77),Color.FromArgb(35,77,1
     Rectangle d=new Rectangle(13,14,236,144);mask.AddArc(d.Left,d.Top,20,20,180,90);mask.AddArc(d.Right-20,d.Top,20,20,270,90);
     mask.AddArc(d.Right-20,d.Bottom-20,20,20,0,90);mask.AddArc(d.Left,d.Bottom-20,20,20,90,90);mask.CloseFigure();logo.Region=new Region(mask);
    }
-   logo.Disposed+=(_,e)=>logo.Image.Dispose();
+   // Mono clears Image before Disposed is raised, so the copy is held here.
+   var image=logo.Image;logo.Disposed+=(_,e)=>image.Dispose();
    p.Panel.Controls.Add(logo);
    Action center=()=>logo.Location=new Point((p.Panel.Width-logo.Width)/2,(p.Panel.Height-logo.Height)/2);
    // The logo may already be disposed by Clear while the panel still raises Resize.

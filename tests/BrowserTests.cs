@@ -201,6 +201,9 @@ public class BrowserTests {
 			Assert.True(Key(browser, Keys.Control | Keys.L));
 			Assert.True(address.Focused);
 			Assert.Equal(9, address.SelectionLength);
+			address.Select(0, 0);
+			Find(browser, "⌕").PerformClick();
+			Assert.Equal(9, address.SelectionLength);
 			Assert.False(Key(browser, Keys.F5));
 			var core = Load(browser, "a.example", "https://a.example/");
 			Load(browser, "b.example", "https://b.example/");

@@ -46,6 +46,27 @@ public class SetupTests {
 	}
 
 	[Fact]
+	public void S2_APackageThatFailsItsCheckEndsInAnErrorBox() {
+		SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+		var setup = (Form)Activator.CreateInstance(Setup.GetType("Setup"), Any, null, null, null);
+		Set(setup, "digest", new string('0', 64));
+		string box = null;
+		// The box is modal: this timer runs inside its loop, reads Mono's box and closes it.
+		using (var timer = new System.Windows.Forms.Timer { Interval = 100, Enabled = true }) {
+			timer.Tick += (_, e) => {
+				foreach (Form form in Application.OpenForms) if (form != setup) {
+					box = string.Join(" ", form.Text, Get(form, "msgbox_text"));
+					form.Close();
+				}
+			};
+			setup.Show();
+			Until(() => setup.IsDisposed);
+		}
+		Assert.Equal("Kullan setup The app package failed its integrity check.", box);
+		Assert.False(Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Kullan Browser", "0000000000000000")));
+	}
+
+	[Fact]
 	public void S3_ASecondSetupExitsAtOnce() {
 		bool created;
 		using (var first = new Mutex(true, @"Local\KullanBrowser.Setup", out created)) {

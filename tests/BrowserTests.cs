@@ -75,7 +75,7 @@ public class BrowserTests {
 
 	[Fact]
 	public void B2_CheckRuntimeAnswersWhetherTheRuntimeIsInstalled() {
-		string home = Home(), browser = Output("001_part", "Kullan.exe");
+		string home = Home(), browser = Output("Kullan", "Kullan.exe");
 		Assert.Equal(1, Run(browser, "--check-runtime", home));
 		Assert.Equal(0, Run(Output("stubs/runtime", "runtime.exe"), "/silent /install", home));
 		Assert.Equal(0, Run(browser, "--check-runtime", home));

@@ -9,7 +9,7 @@ using Xunit;
 using static Programs;
 
 public class SetupTests {
-	private static readonly string Exe = Output("002_part", "Setup.exe");
+	private static readonly string Exe = Output("Setup", "Setup.exe");
 	private static readonly Assembly Setup = Assembly.LoadFrom(Exe);
 
 	private static byte[] Embedded(string name) {

@@ -23,7 +23,7 @@ public class BrowserTests {
 	}
 
 	[Fact]
-	public void B1_MainOpensOneLogoTabAndClearsSessionFolders() {
+	public void MainOpensOneLogoTabAndClearsSessionFolders() {
 		string root = Path.Combine(Path.GetTempPath(), "KullanBrowser.sessions");
 		Directory.CreateDirectory(Path.Combine(root, "session-old"));
 		int tabs = 0, sessions = 0;
@@ -53,7 +53,7 @@ public class BrowserTests {
 	}
 
 	[Fact]
-	public void B1_ASecondCopySaysItIsAlreadyOpen() {
+	public void ASecondCopySaysItIsAlreadyOpen() {
 		var shown = new List<Form>();
 		var clock = new System.Windows.Forms.Timer { Interval = 50 };
 		clock.Tick += (_, e) => {
@@ -74,7 +74,7 @@ public class BrowserTests {
 	}
 
 	[Fact]
-	public void B2_CheckRuntimeAnswersWhetherTheRuntimeIsInstalled() {
+	public void CheckRuntimeAnswersWhetherTheRuntimeIsInstalled() {
 		string home = Home(), browser = Output("Kullan", "Kullan.exe");
 		Assert.Equal(1, Run(browser, "--check-runtime", home));
 		Assert.Equal(0, Run(Output("stubs/runtime", "runtime.exe"), "/silent /install", home));
@@ -82,7 +82,7 @@ public class BrowserTests {
 	}
 
 	[Fact]
-	public void B3_AddressBarOpensAddressesAndSearchesTheRest() {
+	public void AddressBarOpensAddressesAndSearchesTheRest() {
 		using (var browser = Browser()) {
 			var address = (TextBox)Get(browser, "address");
 			var core = Load(browser, "example.com/a", "https://example.com/a");
@@ -96,7 +96,7 @@ public class BrowserTests {
 	}
 
 	[Fact]
-	public void B4_ViewsOpenLockedDownInPrivateSessions() {
+	public void ViewsOpenLockedDownInPrivateSessions() {
 		using (var browser = Browser()) {
 			var core = Load(browser, "example.com", "https://example.com/");
 			Assert.True(core.Profile.IsInPrivateModeEnabled);
@@ -111,7 +111,7 @@ public class BrowserTests {
 	}
 
 	[Fact]
-	public void B4_AViewThatCannotBeCreatedSaysWhy() {
+	public void AViewThatCannotBeCreatedSaysWhy() {
 		const string runtime = @"Software\WebView2 stand-in";
 		object version = Registry.CurrentUser.OpenSubKey(runtime).GetValue("Version");
 		Registry.CurrentUser.DeleteSubKeyTree(runtime);
@@ -128,7 +128,7 @@ public class BrowserTests {
 	}
 
 	[Fact]
-	public void B5_ListedHostsAndTheirSubdomainsGetThe403() {
+	public void ListedHostsAndTheirSubdomainsGetThe403() {
 		Func<string, bool> blocked = host => (bool)Call(Kullan.GetType("Browser"), "IsBlockedHost", host);
 		Assert.True(blocked("doubleclick.net") && blocked("ads.doubleclick.net") && blocked("ads.doubleclick.net."));
 		Assert.False(blocked("example.com") || blocked("notdoubleclick.net"));
@@ -145,7 +145,7 @@ public class BrowserTests {
 	}
 
 	[Fact]
-	public void B6_BlockerStatusFollowsTheExtensionLoad() {
+	public void BlockerStatusFollowsTheExtensionLoad() {
 		string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "uBlockLite");
 		using (var browser = Browser()) {
 			Assert.Equal("Loads on first website", Get(browser, "extensionStatus"));
@@ -164,7 +164,7 @@ public class BrowserTests {
 	}
 
 	[Fact]
-	public void B7_TabsOpenSelectAndClose() {
+	public void TabsOpenSelectAndClose() {
 		using (var browser = Browser()) {
 			var pages = Pages(browser);
 			object first = pages[0];
@@ -190,7 +190,7 @@ public class BrowserTests {
 	}
 
 	[Fact]
-	public void B8_KeysMoveFocusTabsAndHistory() {
+	public void KeysMoveFocusTabsAndHistory() {
 		using (var browser = Browser()) {
 			var address = (TextBox)Get(browser, "address");
 			Assert.True(Key(browser, Keys.Control | Keys.T));
@@ -220,7 +220,7 @@ public class BrowserTests {
 	}
 
 	[Fact]
-	public void B9_AppearanceIsSavedAndReadBack() {
+	public void AppearanceIsSavedAndReadBack() {
 		var type = Kullan.GetType("Browser");
 		string key = (string)Get(type, "SettingsKey");
 		try {

@@ -21,7 +21,7 @@ public class SetupTests {
 	}
 
 	[Fact]
-	public void S1_SetupUnpacksTheBrowserAndInstallsTheRuntime() {
+	public void SetupUnpacksTheBrowserAndInstallsTheRuntime() {
 		string home = Home();
 		string root = Path.Combine(home, ".local/share/Kullan Browser");
 		string browser = Path.Combine(root, Digest().Substring(0, 16), (string)Get(Setup.GetType("Edition"), "File"));
@@ -38,7 +38,7 @@ public class SetupTests {
 	}
 
 	[Fact]
-	public void S1_TheEmbeddedDigestIsTheEmbeddedPackagesHash() {
+	public void TheEmbeddedDigestIsTheEmbeddedPackagesHash() {
 		byte[] package = Embedded("package");
 		Assert.Equal(Digest(), Call(Setup.GetType("Setup"), "Hash", package));
 		using (var archive = new ZipArchive(new MemoryStream(package)))
@@ -46,7 +46,7 @@ public class SetupTests {
 	}
 
 	[Fact]
-	public void S2_APackageThatFailsItsCheckEndsInAnErrorBox() {
+	public void APackageThatFailsItsCheckEndsInAnErrorBox() {
 		SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 		var setup = (Form)Activator.CreateInstance(Setup.GetType("Setup"), Any, null, null, null);
 		Set(setup, "digest", new string('0', 64));
@@ -67,7 +67,7 @@ public class SetupTests {
 	}
 
 	[Fact]
-	public void S3_ASecondSetupExitsAtOnce() {
+	public void ASecondSetupExitsAtOnce() {
 		bool created;
 		using (var first = new Mutex(true, @"Local\KullanBrowser.Setup", out created)) {
 			var second = new Thread(() => Call(Setup.GetType("Setup"), "Main")) { IsBackground = true };

@@ -64,9 +64,15 @@ public class BrowserTests {
 		};
 		bool created;
 		using (var first = new Mutex(true, @"Local\KullanBrowser.0E2BDA", out created)) {
-			clock.Start();
-			Call(Kullan.GetType("Browser"), "Main", new object[] { new string[0] });
-			clock.Stop();
+			// Main runs on a thread with a fresh message queue: under Mono, what earlier tests left in
+			// this thread's queue can end the box's loop before the clock sees it.
+			var second = new Thread(() => {
+				clock.Start();
+				Call(Kullan.GetType("Browser"), "Main", new object[] { new string[0] });
+				clock.Stop();
+			});
+			second.Start();
+			Assert.True(second.Join(TimeSpan.FromSeconds(20)));
 			// Under Mono a mutex that an earlier Main left owned stays, and this copy then holds none.
 			if (created) first.ReleaseMutex();
 		}

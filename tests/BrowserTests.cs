@@ -70,7 +70,7 @@ public class BrowserTests {
 				clock.Start();
 				Call(Kullan.GetType("Browser"), "Main", new object[] { new string[0] });
 				clock.Stop();
-			});
+			}) { IsBackground = true };
 			second.Start();
 			Assert.True(second.Join(TimeSpan.FromSeconds(20)));
 			// Under Mono a mutex that an earlier Main left owned stays, and this copy then holds none.
